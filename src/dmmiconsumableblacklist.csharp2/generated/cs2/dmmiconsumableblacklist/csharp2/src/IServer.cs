@@ -1,0 +1,7 @@
+namespace Ixvera.IFace.Dmmiconsumableblacklist
+{
+	public interface IServer
+	{
+		Ixvera.IFace.Dmmi.IConsumableBlacklistServer Get();
+	}
+}
