@@ -28,7 +28,7 @@ namespace Ixvera.IFace.Dmmi
 
 		public static void Encode(BinaryWriter toSend, IConsumableBlacklistServer value, ConnectionHandler ch, IInterfaceBrokers brokers)
 		{
-			IStub stub = ch.GetOrCreateStub(value, typeof(IConsumableBlacklistServer), (key, id, handler) => new ConsumableBlacklistServerStub(id));
+			IStub stub = ch.GetOrCreateStub(value, typeof(IConsumableBlacklistServer), (key, id, handler) => new ConsumableBlacklistServerStub(key, id));
 			toSend.Write(stub.Id);
 		}
 
@@ -58,12 +58,15 @@ namespace Ixvera.IFace.Dmmi
 	{
 		private int mReferenceCount = 1;
 
-		internal ConsumableBlacklistServerStub(int id)
+		internal ConsumableBlacklistServerStub(object key, int id)
 		{
+			Key = key;
 			Id = id;
 		}
 
 		public int Id { get; }
+
+		public object Key { get; }
 
 		public ByteStream Receive(ByteStream data, ConnectionHandler ch)
 		{

@@ -20,6 +20,7 @@ namespace Ixvera.Proglibs.Ipc2
 	public interface IStub
 	{
 		int Id { get; }
+		object Key { get; }
 		ByteStream Receive(ByteStream data, ConnectionHandler ch);
 		void IncreaseReferenceCount();
 		int DecreaseReferenceCount(int amount);
@@ -180,14 +181,7 @@ namespace Ixvera.Proglibs.Ipc2
 				if (stub.DecreaseReferenceCount(amount) == 0)
 				{
 					mStubs.Remove(stub.Id);
-					foreach (var entry in mStubsByKey)
-					{
-						if (entry.Value == stub)
-						{
-							mStubsByKey.Remove(entry.Key);
-							break;
-						}
-					}
+					mStubsByKey.Remove((stub.Key, type));
 				}
 			}
 		}
