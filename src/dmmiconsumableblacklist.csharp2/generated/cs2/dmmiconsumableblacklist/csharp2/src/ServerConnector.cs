@@ -63,9 +63,9 @@ namespace Ixvera.IFace.Dmmiconsumableblacklist
             ConnectionHandler ch = sInstance.ConnectImpl(Defines.ModuleName, host, dependencies);
             // Send FunctionID
             ByteStream toSend = ch.Allocate(sizeof(int) + 1 + sizeof(int));
-            IntMarshaller.Encode(toSend.Writer, 0, ch);                  // Size of data
+            IntMarshaller.Encode(toSend.Writer, 0, ch);                  // StubID
             ByteMarshaller.Encode(toSend.Writer, 0, ch);                 // ModuleID
-            IntMarshaller.Encode(toSend.Writer, 0, ch);                  // FunctionID
+            IntMarshaller.Encode(toSend.Writer, (int)FunctionID.SERVER__CONNECT, ch); // FunctionID
 
             // Receive answer
             ByteStream answer = ch.Send(toSend, true);
