@@ -67,8 +67,7 @@ namespace Ixvera.IFace.Dmmiconsumableblacklist
 
 		public Ixvera.IFace.Dmmi.IConsumableBlacklistServer Get()
 		{
-			int size = sizeof(int) + 1 + sizeof(int);
-			ByteStream toSend = mConnectionHandler.Allocate(size);
+			ByteStream toSend = mConnectionHandler.Allocate(sizeof(int) + 1 + sizeof(int));
 			IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
 			ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
 			IntMarshaller.Encode(toSend.Writer, (int)FunctionID.SERVER_GET, mConnectionHandler);
